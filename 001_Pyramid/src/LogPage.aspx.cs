@@ -20,6 +20,12 @@ namespace Pyramid
                 string dataSource = scs.DataSource.Replace("|DataDirectory|", AppDomain.CurrentDomain.GetData("DataDirectory").ToString());
                 File.Delete(dataSource);
             }
+            if (Request.HttpMethod == "POST")
+            {
+                LogSettings.Default.EnableLogging = Request.Form["EnableLogging"] != null;
+                LogSettings.Default.AlsoLogRequestAndResponseContent = Request.Form["AlsoLogRequestAndResponseContent"] != null;
+                LogSettings.Default.Save();
+            }
         }
 
         protected IEnumerable<ExpandoObject> GetRows(int maxRows)

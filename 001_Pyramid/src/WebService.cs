@@ -21,7 +21,7 @@ namespace Pyramid {
             response.ContentEncoding = request.ContentEncoding;
             response.Charset = response.ContentEncoding.BodyName;
             response.ContentType = "text/xml";
-            if (request.ContentType == "application/soap+xml") response.ContentType = "application/soap+xml";
+            if (request.ContentType.Split(';')[0].Trim() == "application/soap+xml") response.ContentType = "application/soap+xml";
             IPAddress address = GetWtsAddress();
             int enginePort = GetEnginePort(address);
             using (TcpClient socket = new TcpClient(address.AddressFamily)) {
