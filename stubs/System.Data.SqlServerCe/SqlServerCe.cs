@@ -60,11 +60,9 @@ namespace System.Data.SqlServerCe
             if (!File.Exists(FilePath))
                 throw new SqlCeException("The database file cannot be found: " + FilePath, 25046);
             Sqlite.ConnectionString = "Data Source=" + FilePath;
-            Sqlite.Open();
             try
             {
-                using (var check = new SqliteCommand("select count(*) from sqlite_master", Sqlite))
-                    check.ExecuteScalar();
+                Sqlite.Open();
             }
             catch (SqliteException e)
             {
