@@ -57,9 +57,10 @@ namespace System.Data.SqlServerCe
 
         public void Open()
         {
-            if (!File.Exists(FilePath))
-                throw new SqlCeException("The database file cannot be found: " + FilePath, 25046);
-            Sqlite.ConnectionString = "Data Source=" + FilePath;
+            string path = FilePath;
+            if (!File.Exists(path))
+                throw new SqlCeException("The database file cannot be found: " + path, 25046);
+            Sqlite.ConnectionString = "Data Source=" + path;
             try
             {
                 Sqlite.Open();
@@ -67,7 +68,7 @@ namespace System.Data.SqlServerCe
             catch (SqliteException e)
             {
                 Sqlite.Close();
-                throw new SqlCeException("The file is not a valid database file: " + FilePath, 25104, e);
+                throw new SqlCeException("The file is not a valid database file: " + path, 25104, e);
             }
         }
 
