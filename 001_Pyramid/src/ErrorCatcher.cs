@@ -44,10 +44,12 @@ namespace Pyramid
                 {
                     try
                     {
-                        EventLog eventLog = new System.Diagnostics.EventLog("Application");
-                        eventLog.Source = "Pyramid";
-                        eventLog.WriteEntry("Ett fel inträffade i Pyramid Web Service.\n\n" + ex.Message + "\n\n" + ex.ToString(),
-                            EventLogEntryType.Error);
+                        using (EventLog eventLog = new System.Diagnostics.EventLog("Application"))
+                        {
+                            eventLog.Source = "Pyramid";
+                            eventLog.WriteEntry("Ett fel inträffade i Pyramid Web Service.\n\n" + ex.Message + "\n\n" + ex.ToString(),
+                                EventLogEntryType.Error);
+                        }
                     }
                     catch (Exception) { }
 

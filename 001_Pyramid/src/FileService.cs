@@ -50,7 +50,8 @@ namespace Pyramid
                     streamWriterToWts.Flush();
                     // Läs headern
                     byte[] buf = new byte[8];
-                    int bytesRead = streamToWts.Read(buf, 0, 8);
+                    int bytesRead = 0, count;
+                    while (bytesRead < 8 && (count = streamToWts.Read(buf, bytesRead, 8 - bytesRead)) > 0) bytesRead += count;
                     if (bytesRead < 8)
                         throw new Fault("WTS returnerade ofullständigt svar. (Returnerad headerlängd: " + bytesRead + " bytes)", null);
                     // Statusbyte

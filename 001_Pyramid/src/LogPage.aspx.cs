@@ -124,17 +124,16 @@ namespace Pyramid
                         line = sr.ReadLine();
                         if (line.ToLower().Contains("<html")) break;
                     }
-                    if (sr.EndOfStream) return "Okänt";
+                    if (!line.ToLower().Contains("<html")) return "Okänt";
                     do
                     {
-                        line = sr.ReadLine();
                         if (line.ToLower().Contains("<title"))
                         {
                             int i = line.ToLower().IndexOf("<title>") + "<title>".Length;
                             int j = line.ToLower().IndexOf("</title>");
                             return (i < j) ? System.Web.HttpUtility.HtmlDecode(line.Substring(i, j - i)) : "HTML";
                         }
-                    } while (!sr.EndOfStream);
+                    } while ((line = sr.ReadLine()) != null);
                     return "HTML";
                 }
             }

@@ -11,11 +11,11 @@ namespace Pyramid {
                 using (var command = new SqlCeCommand("select contenttype, charset, " + column + " from log where id=@id", connection)) {
                     command.Parameters.AddWithValue("@id", id);
                     using (var reader = command.ExecuteReader()) {
-                        reader.Read();
+                        if (!reader.Read()) throw new HttpException(404, "Loggposten finns inte.");
                         contenttype = reader.GetString(0);
                         charset = reader.GetString(1);
                         var value = reader.GetSqlBinary(2);
-                        return value.Value;
+                        return value.IsNull ? new byte[0] : value.Value;
                     }
                 }
             }

@@ -31,7 +31,7 @@ namespace Pyramid {
 
         public void LogRequest(object sender, EventArgs e) {
             var app = (HttpApplication)sender;
-            if (ShouldLog(app.Context) && app.Context.Items["CompanyNumber"] != null) {
+            if (ShouldLog(app.Context) && app.Context.Items["CompanyNumber"] != null && app.Context.Items["Stopwatch"] != null) {
                 try {
                     LogToDatabase(app);
                 }
@@ -71,7 +71,7 @@ namespace Pyramid {
                     insertLog.Parameters.AddWithValue("@wtstries", wtsTries);
                     insertLog.Parameters.AddWithValue("@contenttype", app.Response.ContentType);
                     insertLog.Parameters.AddWithValue("@charset", app.Response.Charset);
-                    if (LogSettings.Default.AlsoLogRequestAndResponseContent) {
+                    if (LogSettings.Default.AlsoLogRequestAndResponseContent && app.Context.Items["ResponseRecorder"] != null) {
                         insertLog.CommandText = "insert into log(timestamp, companynumber, milliseconds, wtstries, contenttype, charset, request, response) values (@timestamp, @companynumber, @milliseconds, @wtstries, @contenttype, @charset, @request, @response)";
                         var request = new byte[app.Request.InputStream.Length];
                         app.Request.InputStream.Seek(0, SeekOrigin.Begin);

@@ -68,7 +68,7 @@ namespace WebServiceSetup
 			// On first load the folder box is usually still empty. In that case this looks for
 			// Web.config in the working directory, and a missing file adds the machine name as a
 			// second log address next to 127.0.0.1.
-			var webConfig = System.IO.Path.Combine(InstallFolderBox.Text, "Web.config");
+			var webConfig = System.IO.Path.Combine(System.Environment.ExpandEnvironmentVariables(InstallFolderBox.Text), "Web.config");
 			if (File.Exists(webConfig))
 				GetSettings(webConfig);
 			else
@@ -235,10 +235,10 @@ namespace WebServiceSetup
 				// S-1-5-32-568 is the well-known IIS_IUSRS group SID. Using the SID rather than
 				// the group name keeps this working on non-English Windows.
 				var DefaultAppPoolIdSid = new SecurityIdentifier("S-1-5-32-568");
-				var fileSystemAccessRule = new FileSystemAccessRule(DefaultAppPoolIdSid, FileSystemRights.ReadData, AccessControlType.Allow);
-				// SetAccessRule replaces any existing allow rule for the same group on the Temp
-				// folder instead of adding another one.
-				tmpFolderSecurity.SetAccessRule(fileSystemAccessRule);
+				var fileSystemAccessRule = new FileSystemAccessRule(DefaultAppPoolIdSid, FileSystemRights.ReadData | FileSystemRights.CreateFiles | FileSystemRights.CreateDirectories, AccessControlType.Allow);
+				// AddAccessRule merges these rights into any existing allow rule for the same group,
+				// so rights it already has on the Temp folder are kept.
+				tmpFolderSecurity.AddAccessRule(fileSystemAccessRule);
 				tmpFolder.SetAccessControl(tmpFolderSecurity);
 
 
@@ -625,7 +625,7 @@ namespace WebServiceSetup
 
 		private void InstallFolderBox_TextChanged(object sender, TextChangedEventArgs e)
 		{
-			var webConfig = System.IO.Path.Combine(InstallFolderBox.Text, "Web.config");
+			var webConfig = System.IO.Path.Combine(System.Environment.ExpandEnvironmentVariables(InstallFolderBox.Text), "Web.config");
 			if (File.Exists(webConfig))
 				GetSettings(webConfig);
 		}
