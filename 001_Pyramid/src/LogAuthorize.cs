@@ -11,10 +11,10 @@ namespace Pyramid
         public void Init(HttpApplication application)
         {
             application.AuthorizeRequest += new 
-            EventHandler(this.BeginRequest);
+            EventHandler(this.AuthorizeRequest);
         }
         public void Dispose() { }
-        private void BeginRequest(Object sender, 
+        private void AuthorizeRequest(Object sender, 
         EventArgs e)
         {
             HttpApplication application

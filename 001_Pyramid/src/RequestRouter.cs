@@ -30,7 +30,6 @@ namespace Pyramid {
         public IHttpHandler GetHttpHandler(RequestContext requestContext) {
             var companyNumber = int.Parse(requestContext.RouteData.Values["company"].ToString());
             requestContext.HttpContext.Items["CompanyNumber"] = companyNumber;
-            var request = requestContext.HttpContext.Request;
             return new WebService(companyNumber);
         }
 
@@ -55,7 +54,6 @@ namespace Pyramid {
         public IHttpHandler GetHttpHandler(RequestContext requestContext) {
             var companyNumber = int.Parse(requestContext.RouteData.Values["company"].ToString());
             requestContext.HttpContext.Items["CompanyNumber"] = companyNumber;
-            var request = requestContext.HttpContext.Request;
             return new FileService(companyNumber);
         }
     }

@@ -35,12 +35,12 @@ namespace Pyramid {
                             default: throw new Fault("Teckenkodningen " + request.ContentEncoding.BodyName + " stöds inte. Använd iso-8859-1, utf-8 eller utf-16.");
                         }
                         int overhead = 184;
-                        int recordSize = overhead + (int)request.TotalBytes;
+                        int recordSize = overhead + request.TotalBytes;
                         if (recordSize <= 9999999) {
                             socketWriter.Write(recordSize.ToString("0000000"));
                         }
                         else
-                            throw new Fault("Anropets datamängd kan inte överstiga " + (9999999 - overhead) + " bytes. Anropets datamängd är " + (int)request.TotalBytes + " bytes.");
+                            throw new Fault("Anropets datamängd kan inte överstiga " + (9999999 - overhead) + " bytes. Anropets datamängd är " + request.TotalBytes + " bytes.");
                         socketWriter.Write(request.Url.Query.ToLower() == "?wsdl" ? 'l' : 'w');
                         socketWriter.Write(request.UserHostAddress.PadRight(25, '\0').Substring(0, 25));
                         socketWriter.Write(request.Url.GetLeftPart(UriPartial.Path).PadRight(150, '\0').Substring(0, 150));

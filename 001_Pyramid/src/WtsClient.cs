@@ -57,8 +57,8 @@ namespace Pyramid
                         using (NetworkStream streamToWts = toWts.GetStream())
                         {
                             // Skicka företagsnumret avslutat med '\0'
-                            byte[] outBuffFix22101 = Encoding.ASCII.GetBytes(companyNumber.ToString() + '\0');
-                            streamToWts.Write(outBuffFix22101, 0, outBuffFix22101.Length);
+                            byte[] outBuff = Encoding.ASCII.GetBytes(companyNumber.ToString() + '\0');
+                            streamToWts.Write(outBuff, 0, outBuff.Length);
                             streamToWts.Flush();
                             byte[] inBuff = new byte[100];
                             int bytesRead = streamToWts.Read(inBuff, 0, inBuff.Length);
