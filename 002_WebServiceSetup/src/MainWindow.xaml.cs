@@ -94,7 +94,7 @@ namespace WebServiceSetup
 					{
 						switch (msg)
 						{
-							case 3: // TDN_HYPERLINK_CLICKED (http://msdn.microsoft.com/en-us/library/windows/desktop/bb787472.aspx)
+							case (uint)TaskDialog.TaskDialogNativeMethods.TASKDIALOG_NOTIFICATIONS.TDN_HYPERLINK_CLICKED: // http://msdn.microsoft.com/en-us/library/windows/desktop/bb787472.aspx
 								Process.Start("http://www.microsoft.com/downloads/sv-se/details.aspx?FamilyID=9cfb2d51-5ff4-4491-b0e5-b386f32c0992");
 								break;
 						}
@@ -118,7 +118,7 @@ namespace WebServiceSetup
 								{
 									switch (msg)
 									{
-										case 3: // TDN_HYPERLINK_CLICKED (http://msdn.microsoft.com/en-us/library/windows/desktop/bb787472.aspx)
+										case (uint)TaskDialog.TaskDialogNativeMethods.TASKDIALOG_NOTIFICATIONS.TDN_HYPERLINK_CLICKED: // http://msdn.microsoft.com/en-us/library/windows/desktop/bb787472.aspx
 											Process.Start("OptionalFeatures");
 											break;
 									}
@@ -142,7 +142,7 @@ namespace WebServiceSetup
 								{
 									switch (msg)
 									{
-										case 3: // TDN_HYPERLINK_CLICKED (http://msdn.microsoft.com/en-us/library/windows/desktop/bb787472.aspx)
+										case (uint)TaskDialog.TaskDialogNativeMethods.TASKDIALOG_NOTIFICATIONS.TDN_HYPERLINK_CLICKED: // http://msdn.microsoft.com/en-us/library/windows/desktop/bb787472.aspx
 											Process.Start("OptionalFeatures");
 											break;
 									}
@@ -218,7 +218,7 @@ namespace WebServiceSetup
 						{
 							switch (msg)
 							{
-								case 3: // TDN_HYPERLINK_CLICKED (http://msdn.microsoft.com/en-us/library/windows/desktop/bb787472.aspx)
+								case (uint)TaskDialog.TaskDialogNativeMethods.TASKDIALOG_NOTIFICATIONS.TDN_HYPERLINK_CLICKED: // http://msdn.microsoft.com/en-us/library/windows/desktop/bb787472.aspx
 									Process.Start("inetmgr");
 									break;
 							}
@@ -234,8 +234,8 @@ namespace WebServiceSetup
 				var tmpFolderSecurity = tmpFolder.GetAccessControl();
 				// S-1-5-32-568 is the well-known IIS_IUSRS group SID. Using the SID rather than
 				// the group name keeps this working on non-English Windows.
-				var DefaultAppPoolIdSid = new SecurityIdentifier("S-1-5-32-568");
-				var fileSystemAccessRule = new FileSystemAccessRule(DefaultAppPoolIdSid, FileSystemRights.ReadData | FileSystemRights.CreateFiles | FileSystemRights.CreateDirectories, AccessControlType.Allow);
+				var iisIusrsSid = new SecurityIdentifier("S-1-5-32-568");
+				var fileSystemAccessRule = new FileSystemAccessRule(iisIusrsSid, FileSystemRights.ReadData | FileSystemRights.CreateFiles | FileSystemRights.CreateDirectories, AccessControlType.Allow);
 				// AddAccessRule merges these rights into any existing allow rule for the same group,
 				// so rights it already has on the Temp folder are kept.
 				tmpFolderSecurity.AddAccessRule(fileSystemAccessRule);
@@ -243,9 +243,9 @@ namespace WebServiceSetup
 
 
 				// Lastly: Setup the install folder and file services.
-				var setupProcess = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
-				var webServiceZipFileName = Path.Combine(setupProcess, "WebService.zip");
-				var uploadFolder = Path.Combine(installFolder, "App_Data");
+				var setupFolder = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
+				var webServiceZipFileName = Path.Combine(setupFolder, "WebService.zip");
+				var appDataFolder = Path.Combine(installFolder, "App_Data");
 				var webConfig = Path.Combine(installFolder, "web.config");
 				if (!File.Exists(webServiceZipFileName))
 				{
@@ -282,7 +282,7 @@ namespace WebServiceSetup
 						windowCount++;
 						return true;
 					}, 0);
-					var windowCountOne = windowCount;
+					var startWindowCount = windowCount;
 
 					// Option 16 passed to CopyHere answers yes to any prompt the shell would show.
 					// The copy runs asynchronously, so the files may not exist yet when this call
@@ -304,16 +304,16 @@ namespace WebServiceSetup
 						System.Windows.Forms.Application.DoEvents();
 						windowCount = 0;
 						EnumChildWindows(System.IntPtr.Zero, (hWnd, lParam) => { windowCount++; return true; }, 0);
-						if (windowCount == windowCountOne && stopwatch.ElapsedMilliseconds >= 1000)
+						if (windowCount == startWindowCount && stopwatch.ElapsedMilliseconds >= 1000)
 							break;
 					} while (stopwatch.ElapsedMilliseconds < 10000);
 					stopwatch.Stop();
-					if (windowCount != windowCountOne)
+					if (windowCount != startWindowCount)
 						MessageBox.Show("Klicka OK om filkopieringen är klar för att slutföra installationen.", "Installation av Pyramid webbtjänst");
 				}
 
-				if (!Directory.Exists(uploadFolder))
-					Directory.CreateDirectory(uploadFolder);
+				if (!Directory.Exists(appDataFolder))
+					Directory.CreateDirectory(appDataFolder);
 
 				// Enable write access to the config file and rewrite.
 				new FileInfo(webConfig).IsReadOnly = false;
@@ -396,7 +396,7 @@ namespace WebServiceSetup
 					// The location path is the site name followed by the application path, for
 					// example "Default Web Site/pyramid". Unlocking httpErrors here lets the
 					// application's own web.config set that section.
-					ConfigurationSection httpErrorsSection = config.GetSection("system.webServer/httpErrors", SiteComboBox.SelectedItem + (string)ApplicationComboBox.Text);
+					ConfigurationSection httpErrorsSection = config.GetSection("system.webServer/httpErrors", SiteComboBox.SelectedItem + ApplicationComboBox.Text);
 					httpErrorsSection.OverrideMode = OverrideMode.Allow; 
 					serverManager.CommitChanges();
 				}
