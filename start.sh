@@ -8,7 +8,7 @@ run=${PYRAMID_RUN:-$PWD/.run}
 port=${PYRAMID_PORT:-8780}
 wts=${WTS_PORT:-2124}
 mkdir -p "$run/app/App_Data" "$run/files" "$run/nginx"
-cp -r 001_Pyramid/src/Web.config 001_Pyramid/src/*.aspx 001_Pyramid/src/bin "$run/app/"
+cp -r Pyramid/Web.config Pyramid/*.aspx Pyramid/bin "$run/app/"
 sed -i "/name=\"WtsPort\"/{n;s|<value>.*</value>|<value>$wts</value>|}" "$run/app/Web.config"
 cat > "$run/nginx.conf" <<EOF
 user root;
