@@ -424,7 +424,7 @@ namespace WebServiceSetup
                 TaskDialogIndirect(task, out button, out radioButton,
                     out verificationFlagChecked);
             }
-            catch (EntryPointNotFoundException entryPointException)
+            catch (EntryPointNotFoundException)
             {
                 // These are the MB_ICON* style bits for MessageBox. SHIELD and NONE are not in the
                 // map, so they fall back to 0, which means no icon and a plain OK button.
