@@ -50,8 +50,7 @@ namespace Pyramid
                     streamWriterToWts.Flush();
                     // Läs headern
                     byte[] buf = new byte[8];
-                    int bytesRead = 0, count;
-                    while (bytesRead < 8 && (count = streamToWts.Read(buf, bytesRead, 8 - bytesRead)) > 0) bytesRead += count;
+                    int bytesRead = ReadFully(streamToWts, buf);
                     if (bytesRead < 8)
                         throw new Fault("WTS returnerade ofullständigt svar. (Returnerad headerlängd: " + bytesRead + " bytes)", null);
                     // Statusbyte

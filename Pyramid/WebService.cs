@@ -48,8 +48,7 @@ namespace Pyramid {
                         request.InputStream.CopyTo(network);
                         network.Flush();
                         var headerBytes = new byte[8];
-                        int read = 0, count;
-                        while (read < 8 && (count = network.Read(headerBytes, read, 8 - read)) > 0) read += count;
+                        int read = ReadFully(network, headerBytes);
                         if (read < 8) throw new Fault("WTS returnerade ofullständigt svar. (Returnerad headerlängd: " + read + " bytes)");
                         network.CopyTo(response.OutputStream);
                     }

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -98,6 +99,16 @@ namespace Pyramid
                 }
                 Thread.Sleep(300);
             }
+        }
+
+        /// <summary>
+        /// Läser tills bufferten är full eller strömmen tar slut. Returnerar antalet lästa bytes.
+        /// </summary>
+        protected static int ReadFully(Stream stream, byte[] buffer)
+        {
+            int bytesRead = 0, count;
+            while (bytesRead < buffer.Length && (count = stream.Read(buffer, bytesRead, buffer.Length - bytesRead)) > 0) bytesRead += count;
+            return bytesRead;
         }
     }
 }
